@@ -316,6 +316,9 @@ namespace velrito.core.netbios
 				log("Error starting bridge: "+e.Message);
 			}
 
+			if(outputForm!=null){
+				System.Windows.Forms.Application.Run(outputForm);
+			}
 		}
 
 		public static void addToListenerList(ref ListenThreadClass ltc){
