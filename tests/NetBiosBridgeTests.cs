@@ -35,8 +35,7 @@ namespace Tests
 		/// </summary>
 		static string CloseWindow(string expected){
 			string text = "";
-			for(int i=0;i<100 && !text.Contains(expected);i++){
-				Thread.Sleep(100);
+			Programs.Until(() => {
 				try {
 					foreach(Form form in Application.OpenForms){
 						if(form.IsHandleCreated && form.Visible){
@@ -49,7 +48,8 @@ namespace Tests
 				} catch (InvalidOperationException){
 					// the forms changed while they were listed
 				}
-			}
+				return text.Contains(expected);
+			});
 			return text;
 		}
 
@@ -86,14 +86,11 @@ namespace Tests
 		/// Waits for the name's file that the Netapi32 stand-in writes and returns the port in it.
 		/// </summary>
 		static int NamePort(string file){
-			for(int i=0;i<100;i++){
-				try {
-					return int.Parse(File.ReadAllText(file));
-				} catch (Exception){
-					Thread.Sleep(100);
-				}
+			int port = 0;
+			if(!Programs.Until(() => File.Exists(file) && int.TryParse(File.ReadAllText(file), out port))){
+				throw new TimeoutException(file);
 			}
-			throw new TimeoutException(file);
+			return port;
 		}
 
 		static int Bridge(string args, string folder){
@@ -200,10 +197,7 @@ namespace Tests
 
 				// The bridge goes on logging after its window closed, and stops.
 				Bridge("command=stop netbiosname=debug", folder);
-				for(int i=0;i<100 && (long) bridge.GetField("listeners").GetValue(null)>0;i++){
-					Thread.Sleep(100);
-				}
-				Assert.Equal(0L, bridge.GetField("listeners").GetValue(null));
+				Assert.True(Programs.Until(() => (long) bridge.GetField("listeners").GetValue(null)==0));
 			} finally {
 				// as in a new process, the next Main has no window yet
 				bridge.GetField("outputForm").SetValue(null, null);

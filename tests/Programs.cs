@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace Tests
 {
@@ -15,6 +16,19 @@ namespace Tests
 			string folder = Path.Combine(Path.GetTempPath(), "tests-"+Guid.NewGuid());
 			Directory.CreateDirectory(folder);
 			return folder;
+		}
+
+		/// <summary>
+		/// Polls every 100 ms, for up to 10 s, until done; tells whether it got done.
+		/// </summary>
+		public static bool Until(Func<bool> done){
+			for(int i=0;i<100;i++){
+				if(done()){
+					return true;
+				}
+				Thread.Sleep(100);
+			}
+			return done();
 		}
 
 		/// <summary>

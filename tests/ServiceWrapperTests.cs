@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
-using System.Threading;
 using velrito.winclient.ServiceWrapper;
 using Xunit;
 
@@ -32,12 +31,7 @@ namespace Tests
 
 		static string WaitForTrace(string file, string expected){
 			string text = "";
-			for(int i=0;i<100 && !text.Contains(expected);i++){
-				Thread.Sleep(100);
-				if(File.Exists(file)){
-					text = File.ReadAllText(file);
-				}
-			}
+			Programs.Until(() => (text = File.Exists(file) ? File.ReadAllText(file) : "").Contains(expected));
 			return text;
 		}
 
