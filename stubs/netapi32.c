@@ -129,7 +129,7 @@ static unsigned char enumLanas(NCB *ncb)
 	int count = 0;
 	if (lanas == NULL)
 		lanas = "0";
-	while (*lanas != 0 && count < 10 && count + 1 < ncb->ncb_length) {
+	while (*lanas != 0 && count < 255 && count + 1 < ncb->ncb_length) {
 		ncb->ncb_buffer[++count] = (unsigned char) strtol(lanas, &end, 10);
 		lanas = *end == ',' ? end + 1 : end + strlen(end);
 	}

@@ -117,16 +117,10 @@ namespace Tests
 			using(Process cifs = Process.Start(info))
 			using(Process started = StartBridge("command=start netbiosname=relay server=127.0.0.1 port="+port, folder)){
 				try {
-					using(TcpClient caller = new TcpClient("127.0.0.1", NamePort(Path.Combine(folder, "names", "RELAY.0")))){
+					using(TcpClient caller = Caller(NamePort(Path.Combine(folder, "names", "RELAY.0")))){
 						byte[] sent = System.Text.Encoding.ASCII.GetBytes("hello bridge");
 						caller.GetStream().Write(sent, 0, sent.Length);
-						byte[] received = new byte[sent.Length];
-						caller.ReceiveTimeout = 10000;
-						int got = 0, count;
-						while(got<received.Length && (count = caller.GetStream().Read(received, got, received.Length-got))>0){
-							got += count;
-						}
-						Assert.Equal(sent, received);
+						Assert.Equal(sent, Receive(caller.GetStream(), sent.Length));
 					}
 					Assert.Equal("caller: 127.0.0.1", cifs.StandardOutput.ReadLine().Trim());
 					Assert.Equal("frame: 12 bytes", cifs.StandardOutput.ReadLine());
@@ -134,6 +128,73 @@ namespace Tests
 					Bridge("command=stop netbiosname=relay", folder);
 					Assert.True(started.WaitForExit(10000));
 					cifs.Kill();
+				}
+			}
+		}
+
+		static TcpClient Caller(int port){
+			TcpClient caller = new TcpClient("127.0.0.1", port);
+			caller.ReceiveTimeout = 10000;
+			return caller;
+		}
+
+		/// <summary>
+		/// Reads up to length bytes; fewer when the stream ends first.
+		/// </summary>
+		static byte[] Receive(Stream stream, int length){
+			byte[] received = new byte[length];
+			int got = 0, count;
+			while(got<length && (count = stream.Read(received, got, length-got))>0){
+				got += count;
+			}
+			Array.Resize(ref received, got);
+			return received;
+		}
+
+		/// <summary>
+		/// As the CIFS server: takes the bridge's next connection and handshake, and answers a
+		/// header of the given frame type.
+		/// </summary>
+		static NetworkStream Answer(TcpListener server, byte frameType){
+			NetworkStream stream = server.AcceptTcpClient().GetStream();
+			Receive(stream, Receive(stream, 4)[3]);
+			stream.Write(new byte[] {frameType, 0, 0, 0}, 0, 4);
+			return stream;
+		}
+
+		[Fact]
+		public void SplitServerHeaderIsRelayedAndAFailingServerHangsUpTheCaller(){
+			string folder = Programs.NewFolder();
+			TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			using(Process started = StartBridge("command=start netbiosname=fails server=127.0.0.1 port="+((IPEndPoint) server.LocalEndpoint).Port, folder)){
+				try {
+					int port = NamePort(Path.Combine(folder, "names", "FAILS.0"));
+					using(TcpClient caller = Caller(port)){
+						NetworkStream stream = Answer(server, 0);
+						// a frame whose header comes in two segments
+						stream.Write(new byte[] {0, 0}, 0, 2);
+						Thread.Sleep(200);
+						stream.Write(new byte[] {0, 2, 7, 8}, 0, 4);
+						Assert.Equal(new byte[] {7, 8}, Receive(caller.GetStream(), 2));
+						// the server closes the connection
+						stream.Close();
+						Assert.Empty(Receive(caller.GetStream(), 1));
+					}
+					// the server rejects the handshake
+					using(TcpClient caller = Caller(port)){
+						Answer(server, 1);
+						Assert.Empty(Receive(caller.GetStream(), 1));
+					}
+					// the server can't be reached
+					server.Stop();
+					using(TcpClient caller = Caller(port)){
+						Assert.Empty(Receive(caller.GetStream(), 1));
+					}
+				} finally {
+					server.Stop();
+					Bridge("command=stop netbiosname=fails", folder);
+					Assert.True(started.WaitForExit(10000));
 				}
 			}
 		}

@@ -39,7 +39,7 @@ namespace Tests
 		public void ServiceRunsTheStartAndStopCommandsOfItsConf(){
 			string folder = Programs.NewFolder();
 			string trace = Path.Combine(folder, "trace.txt");
-			StartService(folder, "demo", "StartCommand=/bin/sh\nStartParam=-c \"echo started >> trace.txt\"\nnot a key and value\nStopCommand=/bin/sh\nStopParam=-c \"echo stopped >> trace.txt\"\n", "").WaitForExit();
+			StartService(folder, "demo", "StartCommand=/bin/sh\nStartParam=-c \"word=started; echo $word >> trace.txt\"\nnot a key and value\nStopCommand=/bin/sh\nStopParam=-c \"echo stopped >> trace.txt\"\n", "").WaitForExit();
 			Assert.Equal("started\n", WaitForTrace(trace, "started"));
 
 			string pid = WaitForTrace(Path.Combine(folder, "demo.lock"), "\n").Trim();

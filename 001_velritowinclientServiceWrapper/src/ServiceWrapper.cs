@@ -58,9 +58,7 @@ namespace velrito.winclient.ServiceWrapper
 			processStartInfo.UseShellExecute = false;
 
 			running=false;
-			// Starts with the plain command and arguments, so the hidden-window settings built
-			// above do not apply to this process.
-			Process.Start(getParam("StopCommand"),getParam("StopParam"));
+			Process.Start(processStartInfo);
 		}
 
 		public void readConfig() {
@@ -107,10 +105,9 @@ namespace velrito.winclient.ServiceWrapper
 					break;
 				} else {
 					try {
-						// Splits on every '=', so a value containing '=' keeps only the text
-						// before its second '='; a line without '=' throws on parts[1] and is
-						// skipped.
-						String[] parts=line.Split(new char[] {'='});
+						// Splits on the first '=' only, so a value may contain '='; a line
+						// without '=' throws on parts[1] and is skipped.
+						String[] parts=line.Split(new char[] {'='}, 2);
 						log("Param: "+parts[0]+" = "+parts[1]);
 						config[parts[0]]=parts[1];
 					} catch (Exception) {
@@ -240,8 +237,11 @@ namespace velrito.winclient.ServiceWrapper
 			base.Uninstall(stateServer);
 
 			RegistryKey sysKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceInstaller.ServiceName, true);
-			sysKey.DeleteSubKeyTree("Parameters");
-			sysKey.Close();
+			// base.Uninstall may already have removed the service's key, and Parameters with it.
+			if (sysKey!=null) {
+				sysKey.DeleteSubKeyTree("Parameters");
+				sysKey.Close();
+			}
 		}
 	}
 }

@@ -103,13 +103,13 @@ namespace velrito.core.netbios
 
 		
 		/// <summary>
-		/// Layout filled by NCBENUM: a count followed by up to 10 adapter numbers.
+		/// Layout filled by NCBENUM: a count followed by up to 255 (MAX_LANA+1) adapter numbers.
 		/// </summary>
 		[ StructLayout (LayoutKind.Sequential) ] 
 		public struct LanaEnum
 		{
 			public Byte length;
-			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=10) ]
+			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=255) ]
 			public Byte[] lana;
 		} ;
 		
@@ -388,7 +388,7 @@ namespace velrito.core.netbios
 			int toPort = -1;
 			
 			public ListenThreadClass(byte lana, String name, String toAddress, int toPort){
-				listeners++;
+				Interlocked.Increment(ref listeners);
 				this.lana = lana;
 				this.name = name;
 				this.toAddress = toAddress;
@@ -459,24 +459,32 @@ namespace velrito.core.netbios
 								Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 								socket.NoDelay = true;
 								log("Connecting to CIFS-Server...");
-						        IPAddress addr = null;
 								try {
-									addr = IPAddress.Parse(toAddress);
-								} catch (Exception e){
+							        IPAddress addr = null;
+									try {
+										addr = IPAddress.Parse(toAddress);
+									} catch (Exception e){
+										
+									}
 									
+									if(addr == null){
+								        // Only the first resolved address is used; an empty address
+								        // list throws here and the outer catch resumes listening.
+								        IPHostEntry hostInfo = Dns.Resolve(toAddress);
+								        string[] aliases = hostInfo.Aliases;
+								        IPAddress[] addresses = hostInfo.AddressList;
+								        addr = addresses[0];
+									}
+									
+							        IPEndPoint endpoint =new IPEndPoint(addr, toPort);
+							        socket.Connect(endpoint);
+								} catch (Exception e){
+									// The caller's session is hung up before the outer catch
+									// resumes listening.
+									socket.Close();
+									hangUp(lanaDoJob, sessId);
+									throw;
 								}
-								
-								if(addr == null){
-							        // Only the first resolved address is used; an empty address
-							        // list throws here and the outer catch resumes listening.
-							        IPHostEntry hostInfo = Dns.Resolve(toAddress);
-							        string[] aliases = hostInfo.Aliases;
-							        IPAddress[] addresses = hostInfo.AddressList;
-							        addr = addresses[0];
-								}
-								
-						        IPEndPoint endpoint =new IPEndPoint(addr, toPort);
-						        socket.Connect(endpoint);
 						        
 								log("Connected!");
 
@@ -514,9 +522,13 @@ namespace velrito.core.netbios
 										if(invalidConn){
 											log("invalid connection, break connection");
 											socket.Close();
+											hangUp(lanaDoJob, sessId);
 											continue;
 										}
 									} catch (Exception e){
+										socket.Close();
+										hangUp(lanaDoJob, sessId);
+										throw;
 									}
 								}
 								
@@ -558,7 +570,7 @@ namespace velrito.core.netbios
 				}
 
 				log("End listening on lana: "+lana);
-				listeners--;
+				Interlocked.Decrement(ref listeners);
 			}
 		}
 		
@@ -746,9 +758,13 @@ namespace velrito.core.netbios
 								
 								
 								byte[] header = new byte[4];
-								// The return value is ignored; after a short read the unread
-								// header bytes stay zero and the length is taken as is.
-								networkStream.Read(header, 0, 4);
+								// The header may arrive in pieces, so this reads until all 4 bytes
+								// are in or the stream ends; then the unread bytes stay zero.
+								int headerRead = 0;
+								int headerCount;
+								while(headerRead<4 && (headerCount = networkStream.Read(header, headerRead, 4-headerRead))>0){
+									headerRead += headerCount;
+								}
 								
 								// Length is big-endian in bytes 2 and 3, so one frame carries at
 								// most 65535 bytes; 0x01, 0x2C gives 300.
@@ -849,6 +865,9 @@ namespace velrito.core.netbios
 						if(other!=null){
 							other.kill();
 						}
+						// Hanging up ends the caller's session and the other thread's blocked
+						// NetBIOS receive.
+						hangUp(lana, sessId);
 						
 						try {
 							socket.Close();
@@ -1033,6 +1052,14 @@ namespace velrito.core.netbios
 			} catch (Exception e){
 				log("Error reseting lana: "+lana+": "+e.Message);
 			}
+		}
+		
+		private static void hangUp(byte lana, byte sessId){
+			NCB ncb = new NCB();
+			ncb.ncb_command = NCBHANGUP;
+			ncb.ncb_lana_num = lana;
+			ncb.ncb_lsn = sessId;
+			NetBiosBridge.Netbios(ref ncb);
 		}
 		
 		/// <summary>
