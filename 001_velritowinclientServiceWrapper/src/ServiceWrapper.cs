@@ -188,17 +188,17 @@ namespace velrito.winclient.ServiceWrapper
 			}
 		}
 	
-		public override void Install (System.Collections.IDictionary stateServer)
+		public override void Install (System.Collections.IDictionary stateSaver)
 		{
-			base.Install(stateServer);
+			base.Install(stateSaver);
 			
 			RegistryKey sysKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceInstaller.ServiceName, true);
-			string dependencies = (string)sysKey.GetValue("ImagePath");
+			string imagePath = (string)sysKey.GetValue("ImagePath");
 
 			// Must run after base.Install, which creates the service key; the suffix is what Main
 			// reads back as the service name.
-			dependencies = dependencies + " -s" + serviceInstaller.ServiceName;
-			sysKey.SetValue("ImagePath", dependencies);
+			imagePath = imagePath + " -s" + serviceInstaller.ServiceName;
+			sysKey.SetValue("ImagePath", imagePath);
 			sysKey.CreateSubKey("Parameters");
 			
 			// Allows the service to interact with the desktop
@@ -232,9 +232,9 @@ namespace velrito.winclient.ServiceWrapper
 			}
 		}
 		
-		public override void Uninstall (System.Collections.IDictionary stateServer)
+		public override void Uninstall (System.Collections.IDictionary savedState)
 		{
-			base.Uninstall(stateServer);
+			base.Uninstall(savedState);
 
 			RegistryKey sysKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + serviceInstaller.ServiceName, true);
 			// base.Uninstall may already have removed the service's key, and Parameters with it.
