@@ -189,16 +189,16 @@ namespace velrito.core.netbios
 				System.Environment.ExitCode = 0;
 				
 				
-				bool conv = parseArgs(args);
+				bool argsValid = parseArgs(args);
 				
-				if (conv)
+				if (argsValid)
 				{
 
 					if(progArgs.ContainsKey("debug") && progArgs["debug"].ToString().Equals("true")){
 						outputForm = new OutputForm();
 					}
 					
-					ArrayList al = new ArrayList();
+					ArrayList lanasWithName = new ArrayList();
 					byte[] lanaNumbers = null;
 					if(progArgs.ContainsKey("lana")){
 						lanaNumbers = getLanaNumbers(progArgs["lana"].ToString());
@@ -286,12 +286,12 @@ namespace velrito.core.netbios
 							foreach(byte lanaNumber in lanaNumbers){
 								bool hasName = addNameToLana(lanaNumber, name);
 								if(hasName){
-									al.Add(lanaNumber);
+									lanasWithName.Add(lanaNumber);
 								}
 							}
 							
 							// 1 thread for each lana-number
-							foreach(byte b in al){
+							foreach(byte b in lanasWithName){
 								ListenThreadClass ltc = new ListenThreadClass(b, name, address, port);
 								ThreadStart job = new ThreadStart(ltc.doJob);
 								Thread thread = new Thread(job);
@@ -321,13 +321,13 @@ namespace velrito.core.netbios
 			}
 		}
 
-		public static void addToListenerList(ref ListenThreadClass ltc){
+		public static void addToListenerList(ListenThreadClass ltc){
 			lock(listenerList){
 				listenerList.Add(ltc);
 			}
 		}
 		
-		public static void removeFromListenerList(ref ListenThreadClass ltc){
+		public static void removeFromListenerList(ListenThreadClass ltc){
 			lock(listenerList){
 				listenerList.Remove(ltc);
 			}
@@ -337,8 +337,8 @@ namespace velrito.core.netbios
 		public static void notifyStopListener(){
 			// Iterates over a copy because kill() removes each entry from listenerList while the
 			// loop runs.
-			foreach(ListenThreadClass ltc1 in ((ArrayList) (listenerList.Clone()))){
-				ltc1.kill();
+			foreach(ListenThreadClass ltc in ((ArrayList) (listenerList.Clone()))){
+				ltc.kill();
 			}
 		}
 		
@@ -394,8 +394,7 @@ namespace velrito.core.netbios
 				this.toAddress = toAddress;
 				this.toPort = toPort;
 				
-				ListenThreadClass ltc = this;
-				NetBiosBridge.addToListenerList(ref ltc);
+				NetBiosBridge.addToListenerList(this);
 			}
 			
 			/// <summary>
@@ -406,16 +405,13 @@ namespace velrito.core.netbios
 				isRunning = false;
 				resetLana(lana);
 				
-				ListenThreadClass ltc = this;
-				NetBiosBridge.removeFromListenerList(ref ltc);
+				NetBiosBridge.removeFromListenerList(this);
 			}
 			
 			
 			public void doJob(){
 				try {
 
-					byte lanaDoJob = lana;
-					
 					isRunning = true;
 					
 					while (isRunning){
@@ -424,7 +420,7 @@ namespace velrito.core.netbios
 							
 							NCB ncb = new NCB();
 							ncb.ncb_command = NCBLISTEN;
-							ncb.ncb_lana_num = lanaDoJob;
+							ncb.ncb_lana_num = lana;
 							// Names are padded with spaces to exactly 16 bytes, since the
 							// marshaller copies a fixed NCBNAMSZ-byte array.
 							ncb.ncb_name = System.Text.Encoding.ASCII.GetBytes(name.PadRight(16));
@@ -434,13 +430,13 @@ namespace velrito.core.netbios
 							
 		
 
-							log("Listening on lana: "+lanaDoJob);
+							log("Listening on lana: "+lana);
 							
 							// This call blocks the thread until a caller connects or the adapter
 							// is reset; kill() relies on the reset to release it.
 							Netbios(ref ncb);
 							
-							log("Got connect on lana: "+lanaDoJob);
+							log("Got connect on lana: "+lana);
 							
 							// After a successful listen, ncb_lsn holds the local session number
 							// that every later receive, send and hang-up on this adapter must
@@ -471,7 +467,6 @@ namespace velrito.core.netbios
 								        // Only the first resolved address is used; an empty address
 								        // list throws here and the outer catch resumes listening.
 								        IPHostEntry hostInfo = Dns.Resolve(toAddress);
-								        string[] aliases = hostInfo.Aliases;
 								        IPAddress[] addresses = hostInfo.AddressList;
 								        addr = addresses[0];
 									}
@@ -482,7 +477,7 @@ namespace velrito.core.netbios
 									// The caller's session is hung up before the outer catch
 									// resumes listening.
 									socket.Close();
-									hangUp(lanaDoJob, sessId);
+									hangUp(lana, sessId);
 									throw;
 								}
 						        
@@ -522,32 +517,32 @@ namespace velrito.core.netbios
 										if(invalidConn){
 											log("invalid connection, break connection");
 											socket.Close();
-											hangUp(lanaDoJob, sessId);
+											hangUp(lana, sessId);
 											continue;
 										}
 									} catch (Exception e){
 										socket.Close();
-										hangUp(lanaDoJob, sessId);
+										hangUp(lana, sessId);
 										throw;
 									}
 								}
 								
 						        log("connection is valid, continue...");
 
-								NTBToCIFSThreadClass rtc = new NTBToCIFSThreadClass(sessId, lanaDoJob, socket);
-								CIFSToNTBThreadClass src = new CIFSToNTBThreadClass(sessId, lanaDoJob, socket);
+								NTBToCIFSThreadClass rtc = new NTBToCIFSThreadClass(sessId, lana, socket);
+								CIFSToNTBThreadClass stc = new CIFSToNTBThreadClass(sessId, lana, socket);
 
 								ThreadStart rjob = new ThreadStart(rtc.doJob);
 								Thread rthread = new Thread(rjob);
 								
-								ThreadStart sjob = new ThreadStart(src.doJob);
+								ThreadStart sjob = new ThreadStart(stc.doJob);
 								Thread sthread = new Thread(sjob);
 								
 								// Each relay thread gets a reference to its partner so that
 								// whichever side stops first can close the shared socket and end
 								// the other.
-								rtc.setCIFSToNTBThreadClass(src);
-								src.setNTBToCIFSThreadClass(rtc);
+								rtc.setCIFSToNTBThreadClass(stc);
+								stc.setNTBToCIFSThreadClass(rtc);
 								
 								// Start new Thread...
 								rthread.Start();
@@ -555,7 +550,7 @@ namespace velrito.core.netbios
 								
 							} else {
 								// bad connect, return...
-								log("bad connect, exit on lana: "+lanaDoJob);
+								log("bad connect, exit on lana: "+lana);
 								// A listen that fails on this adapter ends its loop for good; no
 								// new sessions are accepted there until restart.
 								break;
@@ -904,7 +899,7 @@ namespace velrito.core.netbios
 		/// </summary>
 		private static bool parseArgs(String[] args){
 
-			bool conv = true;
+			bool argsValid = true;
 			progArgs = new Hashtable();
 			
 			if(args!=null){
@@ -930,7 +925,7 @@ namespace velrito.core.netbios
 				   	&& !cmd.Equals("showlanas")
 				   	){
 
-					conv = false;
+					argsValid = false;
 					printUsage();
 						
 					
@@ -940,32 +935,32 @@ namespace velrito.core.netbios
 						   || !progArgs.ContainsKey("server")
 						   || !progArgs.ContainsKey("port")){
 							
-							conv = false;
+							argsValid = false;
 							printUsage();
 						}
 						
 					} else if (cmd.Equals("stop")){
 						if(!progArgs.ContainsKey("netbiosname")){
 							
-							conv = false;
+							argsValid = false;
 							printUsage();
 						}
 					} else if(cmd.Equals("findName")){
 						if(!progArgs.ContainsKey("netbiosname")){
 							
-							conv = false;
+							argsValid = false;
 							printUsage();
 						}
 						
 					}
 				}
 			} else {
-					conv = false;
+					argsValid = false;
 					printUsage();
 			}
 			
 
-			return conv;
+			return argsValid;
 		}
 
 		private static void printUsage(){
@@ -1134,9 +1129,6 @@ namespace velrito.core.netbios
 					if(ncb.ncb_retcode == NRC_GOODRET){
 						// found!
 						ret = true;
-						byte[] buf = new byte[size];
-						Marshal.Copy(bufPtr, buf, 0, size);
-						
 					} else {
 						ret = false;
 					}
