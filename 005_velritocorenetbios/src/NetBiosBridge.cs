@@ -95,7 +95,7 @@ namespace velrito.core.netbios
 		
 		private struct NameBuffer
 		{
-			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=16) ]
+			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=NCB.NCBNAMSZ) ]
 			 public Byte[] name;
 			 public Byte    name_num;
 			 public Byte    name_flags;
@@ -116,7 +116,7 @@ namespace velrito.core.netbios
 		[ StructLayout (LayoutKind.Sequential) ] 
 		public struct NAME_BUFFER
 		{
-			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=16) ]
+			[ MarshalAs(UnmanagedType.ByValArray, SizeConst=NCB.NCBNAMSZ) ]
 			public Byte[] name;
 			public Byte    name_num;
 			public Byte    name_flags;
@@ -423,10 +423,10 @@ namespace velrito.core.netbios
 							ncb.ncb_lana_num = lana;
 							// Names are padded with spaces to exactly 16 bytes, since the
 							// marshaller copies a fixed NCBNAMSZ-byte array.
-							ncb.ncb_name = System.Text.Encoding.ASCII.GetBytes(name.PadRight(16));
+							ncb.ncb_name = System.Text.Encoding.ASCII.GetBytes(name.PadRight(NCB.NCBNAMSZ));
 							// A call name of "*" padded to 16 bytes accepts a session from any
 							// caller; the 16 bytes match NCBNAMSZ.
-							ncb.ncb_callname = System.Text.Encoding.ASCII.GetBytes("*".PadRight(16));
+							ncb.ncb_callname = System.Text.Encoding.ASCII.GetBytes("*".PadRight(NCB.NCBNAMSZ));
 							
 		
 
@@ -441,7 +441,7 @@ namespace velrito.core.netbios
 							// After a successful listen, ncb_lsn holds the local session number
 							// that every later receive, send and hang-up on this adapter must
 							// reuse.
-							if(ncb.ncb_retcode==0){
+							if(ncb.ncb_retcode==NRC_GOODRET){
 								// has connect
 								byte sessId = ncb.ncb_lsn;
 								String callName = System.Text.Encoding.ASCII.GetString(ncb.ncb_callname);
@@ -507,7 +507,7 @@ namespace velrito.core.netbios
 										int count = networkStream.Read(header, 0, 4);
 										bool invalidConn = false;
 										if(count==4){
-											if(header[0] != (byte) 0){
+											if(header[0] != 0){
 												invalidConn = true;
 											}
 										} else {
@@ -633,8 +633,8 @@ namespace velrito.core.netbios
 											// Fills the 4 reserved bytes with the frame header:
 											// type 0, flag 0, then the length high byte first. For
 											// count 300 that is 0, 0, 0x01, 0x2C.
-											buffer[0] = (byte) 0x00;
-											buffer[1] = (byte) 0x00;
+											buffer[0] = 0x00;
+											buffer[1] = 0x00;
 											buffer[2] = (byte) ((count & 0xff00) >> 8);
 											buffer[3] = (byte) (count & 0xff);
 											
@@ -820,7 +820,7 @@ namespace velrito.core.netbios
 										// session, stops this direction.
 										byte ret = sendDataToNCB(lana, sessId, buffer, 0, buffer.Length);
 											
-										if(ret!=((byte) 0)){
+										if(ret!=NRC_GOODRET){
 											
 											if(doLog){
 												log("stc: Error sending to ncb, aborting connection: ret="+ret+", sessId="+sessId);
@@ -1037,8 +1037,8 @@ namespace velrito.core.netbios
 		private static void resetLana(byte lana){
 
 			NCB ncb = new NCB();
-			ncb.ncb_callname = System.Text.Encoding.Default.GetBytes("*".PadRight(16));
-			ncb.ncb_name = System.Text.Encoding.Default.GetBytes("".PadRight(16));
+			ncb.ncb_callname = System.Text.Encoding.Default.GetBytes("*".PadRight(NCB.NCBNAMSZ));
+			ncb.ncb_name = System.Text.Encoding.Default.GetBytes("".PadRight(NCB.NCBNAMSZ));
 			ncb.ncb_lana_num = lana;
 			ncb.ncb_command = NCBRESET;
 
@@ -1120,7 +1120,7 @@ namespace velrito.core.netbios
 				IntPtr bufPtr = Marshal.AllocHGlobal(size);
 				try {
 
-					ncb.ncb_callname = System.Text.Encoding.ASCII.GetBytes(nbtName.PadRight(16));
+					ncb.ncb_callname = System.Text.Encoding.ASCII.GetBytes(nbtName.PadRight(NCB.NCBNAMSZ));
 					ncb.ncb_buffer = bufPtr;
 					ncb.ncb_length = (ushort) size;
 					NetBiosBridge.Netbios(ref ncb);
@@ -1152,7 +1152,7 @@ namespace velrito.core.netbios
 				NCB ncb = new NCB();
 				ncb.ncb_command = NCBADDNAME;
 				ncb.ncb_lana_num = lana;
-				ncb.ncb_name = System.Text.Encoding.ASCII.GetBytes(ntbName.PadRight(16));
+				ncb.ncb_name = System.Text.Encoding.ASCII.GetBytes(ntbName.PadRight(NCB.NCBNAMSZ));
 				
 				NetBiosBridge.Netbios(ref ncb);
 				
