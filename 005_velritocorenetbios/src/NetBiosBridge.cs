@@ -775,18 +775,12 @@ namespace velrito.core.netbios
 								if(lenOfBuffer > 0){
 									
 									// A non-zero frame type means the server rejects the session,
-									// so the NetBIOS session is hung up before the loop ends.
+									// so the relay ends; the NetBIOS session is hung up after the loop.
 									if(header[0]!=0){
 										
 										if(doLog){
 											log("Error...");
 										}
-										
-										NetBiosBridge.NCB ncb = new NCB();
-										ncb.ncb_command = NCBHANGUP;
-										ncb.ncb_lana_num = lana;
-										ncb.ncb_lsn = sessId;
-										NetBiosBridge.Netbios(ref ncb);
 										
 										break;
 									}
